@@ -90,6 +90,39 @@ namespace InFalsusAdvVN
             return nint.Zero;
         }
 
+        // Returns the class with the given namespace and name from the first loaded image that has it.
+        public static nint FindClass(string namespaze, string name)
+        {
+            CacheImages();
+            foreach (nint image in _images!)
+            {
+                nint klass = ClassFromName(image, namespaze, name);
+                if (klass != nint.Zero) return klass;
+            }
+            return nint.Zero;
+        }
+
+        // Picks an overload by the type name of its first parameter.
+        public static nint MethodByFirstParam(nint klass, string name, string paramType)
+        {
+            nint iter = nint.Zero, method;
+            while ((method = ClassGetMethods(klass, out iter)) != nint.Zero)
+            {
+                if (ReadAnsi(MethodGetName(method)) == name && ParamCount(method) > 0 && ParamTypeName(method, 0) == paramType)
+                    return method;
+            }
+            return nint.Zero;
+        }
+
+        // il2cpp_runtime_invoke; an IL2CPP exception is rethrown as a managed one.
+        public static nint Invoke(nint method, nint obj, params nint[] args)
+        {
+            nint result = RuntimeInvoke(method, obj, args, out nint exception);
+            if (exception != nint.Zero)
+                throw new InvalidOperationException($"IL2CPP exception in {ReadAnsi(MethodGetName(method))}.");
+            return result;
+        }
+
         public static string ClassName(nint klass)
         {
             if (klass == nint.Zero) return "<null>";
