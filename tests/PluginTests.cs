@@ -84,10 +84,12 @@ public class PluginTests
     public void Hotkey_switches_the_line_and_speaker_keeping_the_revealed_count_and_the_game_setting()
     {
         Launch();
+        Host.Input("click");
         Host.Input("L");
         Assert.Equal(T[1][5], Text(Renderer("chinese"), "_text"));
-        Assert.Equal(10, Revealed);
+        Assert.Equal(T[1][1].Length, Revealed);
         Assert.Equal(Revealed, GetInt(Renderer("chinese"), "_maxVisibleCharacters"));
+        Assert.Equal(T[1][5], Text(Get(Get(Host.Scene.Pointer, "_state"), "textBox"), "currentText"));
         Assert.Equal(T[0][5], Text(Get(Host.Scene.Pointer, "_nameContainer"), "_name"));
         Assert.Equal(Strings.Localization.English, Strings.targetLocalization);
         Assert.Equal(1, Logged("On-screen text refreshed."));
@@ -225,6 +227,9 @@ public class PluginTests
             Host.Input(input);
         Assert.Equal($"Aria: {T[1][1]} / Aria: {T[2][1]}", Host.Rows<ChatLogContainer>());
         Assert.Equal($"Aria: {T[4][1]}", Host.Rows<PhoneChatContainer>());
+        Host.Input("right-click");
+        Host.Input("wheel-up");
+        Assert.Equal($"{T[0][5]}: {T[1][5]} / {T[0][5]}: {T[2][5]}", Host.Rows<ChatLogContainer>());
     }
 
     [Fact]
