@@ -18,7 +18,7 @@ using static Il2CppInterop.Runtime.IL2CPP;
 
 public static class Host
 {
-    // id, English, Japanese, Korean, ChineseTC, ChineseSC
+    // id, English, Japanese, Korean, ChineseTC, ChineseSC (the last line has no Korean text)
     public static readonly string[][] Table =
     {
         new[] { "chr_aria", "Aria", "アリア", "아리아", "艾莉亞", "艾莉娅" },
@@ -29,7 +29,7 @@ public static class Host
             "街灯が消えるまで、私は誰もいない通りを音を追って歩いた。", "가로등이 꺼질 때까지 나는 텅 빈 거리를 따라 소리를 쫓았다.",
             "我沿著空蕩的街道追著聲音，直到路燈熄滅。", "我沿着空荡的街道追着声音，直到路灯熄灭。" },
         new[] { "story_01_003", "At the gate, someone was already waiting for me.",
-            "門の前で、誰かがもう私を待っていた。", "문 앞에서 누군가가 이미 나를 기다리고 있었다.",
+            "門の前で、誰かがもう私を待っていた。", null,
             "在門前，已經有人在等我了。", "在门前，已经有人在等我了。" },
         new[] { "phone_01_001", "Where are you? The tower again?", "どこにいるの？また塔？", "어디야? 또 탑이야?",
             "你在哪裡？又是那座塔？", "你在哪里？又是那座塔？" },
@@ -95,7 +95,7 @@ public static class Host
             + $" | speaker {Text(Get(scene, "_nameContainer"), "_name")}"
             + $" | active sets {string.Join(",", Sets().Where(s => UnityEngine.Object.Find<Component>(s.Renderer).gameObject.activeSelf).Select(s => s.Name))}"
             + $" | LOG {(Rows<ChatLogContainer>() is string log ? "open: " + log : "closed")}"
-            + $" | phone {Rows<PhoneChatContainer>() ?? "hidden"}";
+            + $" | phone {Rows<PhoneChatContainer>() ?? "hidden"} | game setting {Strings.targetLocalization}";
     }
 
     public static int Main(string[] args)
