@@ -1,7 +1,3 @@
-using BepInEx;
-using BepInEx.Unity.IL2CPP;
-using HarmonyLib;
-using Str.Scripts.Localization;
 using System;
 using System.Runtime.InteropServices;
 

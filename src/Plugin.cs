@@ -6,7 +6,6 @@ using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Str;
@@ -69,9 +68,6 @@ namespace InFalsusAdvVN
         private static bool _wheelLatched;
         private static int _wheelReportCount;
 
-        private static nint _lastStoryIdPointer;
-        private static nint _pendingScenePtr;
-        private static int _reapplyFrames;
         private static bool _refreshing;
 
         internal static int StoryLocalization;    // 0 = none

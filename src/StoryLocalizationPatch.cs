@@ -1,7 +1,5 @@
 using System;
-using System.Reflection;
 using HarmonyLib;
-using Il2CppInterop.Runtime;
 using Str;
 using ifapp.Game.Scenes;
 using ifapp.Game.Scenes.Story;
