@@ -73,10 +73,10 @@ namespace InFalsusAdvVN
 
             try
             {
-                var log2 = AccessTools.Method(typeof(ChatLogContainer), "_aS");
-                if (log2 != null)
+                var chatLog = AccessTools.Method(typeof(ChatLogContainer), "_aS");
+                if (chatLog != null)
                 {
-                    harmony.Patch(log2,
+                    harmony.Patch(chatLog,
                         prefix: new HarmonyMethod(typeof(StoryLocalizationPatch), nameof(BeginPrefix)),
                         postfix: new HarmonyMethod(typeof(StoryLocalizationPatch), nameof(EndPostfix)));
                     patched++;
@@ -157,8 +157,7 @@ namespace InFalsusAdvVN
                 if (Plugin.StoryLocalization == 0 || __instance == null || _controller == null)
                     return;
 
-                nint instance = __instance.Pointer;
-                _controller.PrepareRendererSet(instance, Plugin.StoryLocalization, false);
+                _controller.PrepareRendererSet(__instance.Pointer, Plugin.StoryLocalization, false);
             }
             catch (Exception e)
             {
